@@ -1,0 +1,83 @@
+using MySql.Data.MySqlClient;
+using Serilog;
+
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+using UsageReport.Modeli;
+
+namespace UsageReport.Servisi
+{
+    public class MySqlService : IMysqlService
+    {
+        private MySqlConnection _connection;
+
+        public MySqlService()
+        {
+            MySqlConnectionStringBuilder builder = new MySqlConnectionStringBuilder();
+            builder.Server = "203.0.113.10";
+            builder.UserID = "<db-user>";
+            builder.Password = "<db-password>";
+            builder.Port = 33066;
+            builder.CharacterSet = "utf8";
+            _connection = new MySqlConnection(builder.ConnectionString);
+            Log.Information(string.Format("TIMEOUT: {0}", _connection.ConnectionTimeout));
+        }
+
+        ~MySqlService()
+        {
+            CloseConnection();
+        }
+        
+        private bool ConnectionOpen => _connection.State == System.Data.ConnectionState.Open;
+
+        public MySqlConnection Connection 
+        { 
+            get
+            {
+                OpenConnection();
+                return _connection;
+            }
+        }
+
+        private bool OpenConnection()
+        {
+            try
+            {
+                if (!ConnectionOpen)
+                    _connection.Open();
+                return ConnectionOpen;
+            }
+            catch (Exception e)
+            {
+                Log.Error("MySQL connection open error: " + e.Message);
+                return false;
+            }
+        }
+        
+        private void CloseConnection()
+        {
+            if (_connection != null && ConnectionOpen)
+                _connection.Close();
+        }
+
+        public async Task<List<License>> SveAktivacije()
+        {
+            using (Connection)
+            {
+                var licenses = await Adapter.SveAktivacije(Connection);
+                return licenses;
+            }
+        }
+
+        public async Task<List<Report>> KreirajReport()
+        {
+            using (Connection)
+            {
+                var report = await Adapter.KreirajReport(Connection);
+                return report;
+            }
+        }
+    }
+}
