@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Configuration;
 using MySql.Data.MySqlClient;
 using Serilog;
 
@@ -13,13 +14,13 @@ namespace UsageReport.Servisi
     {
         private MySqlConnection _connection;
 
-        public MySqlService()
+        public MySqlService(IConfiguration configuration)
         {
             MySqlConnectionStringBuilder builder = new MySqlConnectionStringBuilder();
-            builder.Server = "203.0.113.10";
-            builder.UserID = "<db-user>";
-            builder.Password = "<db-password>";
-            builder.Port = 33066;
+            builder.Server = configuration["MySql:Server"];
+            builder.UserID = configuration["MySql:UserID"];
+            builder.Password = configuration["MySql:Password"];
+            builder.Port = configuration.GetValue<uint>("MySql:Port");
             builder.CharacterSet = "utf8";
             _connection = new MySqlConnection(builder.ConnectionString);
             Log.Information(string.Format("TIMEOUT: {0}", _connection.ConnectionTimeout));
