@@ -17,7 +17,7 @@ namespace UsageReport
 
             using (var command = new MySqlCommand(query, connection))
             {
-                var reader = await command.ExecuteReaderAsync();
+                using var reader = await command.ExecuteReaderAsync();
                 while (await reader.ReadAsync())
                 {
                     databases += "'" + reader.GetString(0) + "',";
@@ -36,7 +36,7 @@ namespace UsageReport
 
             using (var command = new MySqlCommand(query, connection))
             {
-                var reader = await command.ExecuteReaderAsync();
+                using var reader = await command.ExecuteReaderAsync();
                 while (await reader.ReadAsync())
                 {
                     baze.Add(reader.GetInt32(0));
@@ -53,7 +53,7 @@ namespace UsageReport
 
             using (var command = new MySqlCommand(query, connection))
             {
-                var reader = await command.ExecuteReaderAsync();
+                using var reader = await command.ExecuteReaderAsync();
                 while (await reader.ReadAsync())
                 {
                     labeli.Add(new Label() 
@@ -91,7 +91,7 @@ namespace UsageReport
                 {
                     command.Parameters.AddWithValue("pocetak", new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1));
                     command.Parameters.AddWithValue("kraj", DateTime.Now);
-                    var reader = await command.ExecuteReaderAsync();
+                    using var reader = await command.ExecuteReaderAsync();
                     while (await reader.ReadAsync())
                     {
                         var license = new License();
@@ -130,7 +130,7 @@ namespace UsageReport
                 {
                     command.Parameters.AddWithValue("pocetak", new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1));
                     command.Parameters.AddWithValue("kraj", DateTime.Now);
-                    var reader = await command.ExecuteReaderAsync();
+                    using var reader = await command.ExecuteReaderAsync();
                     while (await reader.ReadAsync())
                     {
                         var license = new License();
@@ -225,7 +225,7 @@ namespace UsageReport
                 command.Parameters.AddWithValue("labelid", labelid);
                 command.Parameters.AddWithValue("key", key);
 
-                var reader = await command.ExecuteReaderAsync();
+                using var reader = await command.ExecuteReaderAsync();
                 if (!reader.HasRows)
                     return LicStatus.NOTFOUND;
 
@@ -245,7 +245,7 @@ namespace UsageReport
                 command.Parameters.AddWithValue("labelid", labelid);
                 command.Parameters.AddWithValue("key", key);
 
-                var reader = await command.ExecuteReaderAsync();
+                using var reader = await command.ExecuteReaderAsync();
                 if (!reader.HasRows)
                     return DateTime.MinValue;
 
@@ -281,7 +281,7 @@ namespace UsageReport
                 command.Parameters.AddWithValue("labelid", labelid);
                 command.Parameters.AddWithValue("key", key);
 
-                var reader = await command.ExecuteReaderAsync();
+                using var reader = await command.ExecuteReaderAsync();
                 if (!reader.HasRows)
                     return DateTime.MinValue;
 
