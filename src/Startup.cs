@@ -28,7 +28,7 @@ namespace UsageReport
         // This method gets called by the runtime. Use this method to add services to the container.
         public void ConfigureServices(IServiceCollection services)
         {
-            services.AddSingleton<IMysqlService, MySqlService>();
+            services.AddScoped<IMysqlService, MySqlService>();
             services.AddControllers();
         }
 

@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 
 using UsageReport.Modeli;
@@ -29,7 +30,7 @@ namespace UsageReport.Tests
         public ReportTests(WebApplicationFactory<Program> factory)
         {
             _factory = factory;
-            _service = (MySqlService)factory.Services.GetRequiredService<IMysqlService>();
+            _service = (MySqlService)factory.Services.CreateScope().ServiceProvider.GetRequiredService<IMysqlService>();
 
             // Label 1: S1 and S2 single keys, M1 used on two devices, S3 never activated,
             // S4 expired before this month, S5 without will_last_for; label 2 (with VPN): T1.
@@ -89,6 +90,11 @@ namespace UsageReport.Tests
             Assert.Equal((2, "Beta", LicStatus.NOTFOUND), (t1.LabelId, t1.LabelName, t1.Status));
 
             Assert.Equal(json, await client.GetStringAsync("api/report/fullreport"));
+
+            // Requests at the same time, each on a thread of its own.
+            ThreadPool.SetMinThreads(8, 8);
+            string[] istovremeno = await Task.WhenAll(Enumerable.Range(0, 8).Select(_ => Task.Run(() => client.GetStringAsync("api/report/fullreport"))));
+            Assert.All(istovremeno, j => Assert.Equal(json, j));
         }
 
         [Fact]
