@@ -53,7 +53,7 @@ namespace UsageReport.Servisi
             catch (Exception e)
             {
                 Log.Error("MySQL connection open error: " + e.Message);
-                return false;
+                throw;
             }
         }
         
