@@ -41,7 +41,8 @@ namespace UsageReport.Controllers
             List<Report> report = await _service.KreirajReport();
             string fileName = "UsageReport_" + DateTime.Now.ToString("dd-MM-yyyy") + ".csv";
 
-            using (StreamWriter writer = new StreamWriter(fileName, false))
+            MemoryStream stream = new MemoryStream();
+            using (StreamWriter writer = new StreamWriter(stream, leaveOpen: true))
             {
                 writer.WriteLine("License number,Device,Activation date,Number of devices,Duration of license,Last usage,Device activation count,Product name,Number of months used,Expiration date, License status");
 
@@ -51,21 +52,24 @@ namespace UsageReport.Controllers
                     if (rep.LastUsage != DateTime.MinValue)
                         lastUsage = rep.LastUsage.ToShortDateString();
 
-                    writer.WriteLine(rep.Lic + "," + rep.Mac + "," + rep.ActivationDate.ToShortDateString() + "," 
+                    writer.WriteLine(CsvField(rep.Lic) + "," + CsvField(rep.Mac) + "," + rep.ActivationDate.ToShortDateString() + "," 
                         + string.Format("{0},", rep.NumOfDevices) 
                         + string.Format("{0},", rep.LicDuration) 
                         + lastUsage + "," 
                         + string.Format("{0},", rep.ActivationCount) 
-                        + rep.LabelName + "," 
+                        + CsvField(rep.LabelName) + "," 
                         + string.Format("{0},", rep.MonthsUsed) 
                         + rep.ExpirationDate.ToShortDateString() + "," 
                         + rep.Status.ToString());
                 }
             }
 
-            FileStream stream = System.IO.File.OpenRead(fileName);
+            stream.Position = 0;
             return File(stream, "application/octet-stream", fileName);
         }
+
+        private static string CsvField(string value) =>
+            value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0 ? value : "\"" + value.Replace("\"", "\"\"") + "\"";
 
         // POST api/<ReportController>
         [HttpPost]
