@@ -91,9 +91,9 @@ namespace UsageReport.Tests
 
             Assert.Equal(json, await client.GetStringAsync("api/report/fullreport"));
 
-            // Requests at the same time, each on a thread of its own.
+            // Requests at the same time: the test server runs each on a thread of the pool.
             ThreadPool.SetMinThreads(8, 8);
-            string[] istovremeno = await Task.WhenAll(Enumerable.Range(0, 8).Select(_ => Task.Run(() => client.GetStringAsync("api/report/fullreport"))));
+            string[] istovremeno = await Task.WhenAll(Enumerable.Range(0, 8).Select(_ => client.GetStringAsync("api/report/fullreport")));
             Assert.All(istovremeno, j => Assert.Equal(json, j));
         }
 
