@@ -87,78 +87,62 @@ namespace UsageReport
             using (var command = new MySqlCommand(query, connection))
             {
                 command.CommandTimeout = 100;
-                try
+                command.Parameters.AddWithValue("pocetak", new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1));
+                command.Parameters.AddWithValue("kraj", DateTime.Now);
+                using var reader = await command.ExecuteReaderAsync();
+                while (await reader.ReadAsync())
                 {
-                    command.Parameters.AddWithValue("pocetak", new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1));
-                    command.Parameters.AddWithValue("kraj", DateTime.Now);
-                    using var reader = await command.ExecuteReaderAsync();
-                    while (await reader.ReadAsync())
+                    var license = new License();
+                    try
                     {
-                        var license = new License();
-                        try
-                        {
-                            license.Id = reader.GetInt32(0);
-                            license.LabelId = labelid;
-                            license.LabelName = labelName;
-                            license.Key = reader.GetString(1);
-                            license.Enabled = reader.GetBoolean(2);
-                            license.Mac = reader.IsDBNull(3) ? "UNKNOWN" : reader.GetString(3);
-                            license.ActivatedAt = reader.GetDateTime(4);
-                            license.Expiration = reader.GetDateTime(5);
-                            license.WillLastFor = reader.GetInt32(6);
-                            license.CanBeUsed = 1;
+                        license.Id = reader.GetInt32(0);
+                        license.LabelId = labelid;
+                        license.LabelName = labelName;
+                        license.Key = reader.GetString(1);
+                        license.Enabled = reader.GetBoolean(2);
+                        license.Mac = reader.IsDBNull(3) ? "UNKNOWN" : reader.GetString(3);
+                        license.ActivatedAt = reader.GetDateTime(4);
+                        license.Expiration = reader.GetDateTime(5);
+                        license.WillLastFor = reader.GetInt32(6);
+                        license.CanBeUsed = 1;
 
-                            licenses.Add(license);
-                        }
-                        catch (Exception e)
-                        {
-                            Serilog.Log.Error(e, string.Format("Nesto fali: LABELID: {0} - KEY:{1} - KEYID: {2}", labelid, license.Key, license.Id));
-                        }
+                        licenses.Add(license);
                     }
-                }
-                finally
-                {
-                    if (command != null)
-                        command.Dispose();
+                    catch (Exception e)
+                    {
+                        Serilog.Log.Error(e, string.Format("Nesto fali: LABELID: {0} - KEY:{1} - KEYID: {2}", labelid, license.Key, license.Id));
+                    }
                 }
             }
 
             using (var command = new MySqlCommand(sqlMultiple, connection))
             {
                 command.CommandTimeout = 100;
-                try
+                command.Parameters.AddWithValue("pocetak", new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1));
+                command.Parameters.AddWithValue("kraj", DateTime.Now);
+                using var reader = await command.ExecuteReaderAsync();
+                while (await reader.ReadAsync())
                 {
-                    command.Parameters.AddWithValue("pocetak", new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1));
-                    command.Parameters.AddWithValue("kraj", DateTime.Now);
-                    using var reader = await command.ExecuteReaderAsync();
-                    while (await reader.ReadAsync())
+                    var license = new License();
+                    try
                     {
-                        var license = new License();
-                        try
-                        {
-                            license.Id = reader.GetInt32(0);
-                            license.LabelId = labelid;
-                            license.LabelName = labelName;
-                            license.Key = reader.GetString(1);
-                            license.Enabled = reader.GetBoolean(2);
-                            license.Mac = reader.IsDBNull(3) ? "UNKNOWN" : reader.GetString(3);
-                            license.ActivatedAt = reader.GetDateTime(4);
-                            license.Expiration = reader.GetDateTime(5);
-                            license.WillLastFor = reader.GetInt32(6);
-                            license.CanBeUsed = reader.GetInt32(7);
+                        license.Id = reader.GetInt32(0);
+                        license.LabelId = labelid;
+                        license.LabelName = labelName;
+                        license.Key = reader.GetString(1);
+                        license.Enabled = reader.GetBoolean(2);
+                        license.Mac = reader.IsDBNull(3) ? "UNKNOWN" : reader.GetString(3);
+                        license.ActivatedAt = reader.GetDateTime(4);
+                        license.Expiration = reader.GetDateTime(5);
+                        license.WillLastFor = reader.GetInt32(6);
+                        license.CanBeUsed = reader.GetInt32(7);
 
-                            licenses.Add(license);
-                        }
-                        catch (Exception e)
-                        {
-                            Serilog.Log.Error(e, string.Format("Nesto fali MULTI: LABELID: {0} - KEY:{1} - KEYID: {2}", labelid, license.Key, license.Id));
-                        }
+                        licenses.Add(license);
                     }
-                }
-                finally
-                {
-                    if (command != null)
-                        command.Dispose();
+                    catch (Exception e)
+                    {
+                        Serilog.Log.Error(e, string.Format("Nesto fali MULTI: LABELID: {0} - KEY:{1} - KEYID: {2}", labelid, license.Key, license.Id));
+                    }
                 }
             }
 
