@@ -67,8 +67,7 @@ namespace UsageReport.Servisi
         {
             using (Connection)
             {
-                var licenses = await Adapter.SveAktivacije(Connection);
-                return licenses;
+                return await Adapter.SveAktivacije(Connection);
             }
         }
 
@@ -76,8 +75,7 @@ namespace UsageReport.Servisi
         {
             using (Connection)
             {
-                var report = await Adapter.KreirajReport(Connection);
-                return report;
+                return await Adapter.KreirajReport(Connection);
             }
         }
     }
